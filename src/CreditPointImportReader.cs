@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using Viversa.Core.Logic;
-using Viversa.Core.Application;
-using Viversa.Core.Enums;
-using Viversa.BizObjects.Mandator;
-using Viversa.BizObjects;
+using Veldabex.Core.Enums;
+using static Veldabex.BizObjects.Mandator;
+using Veldabex.BizObjects;
 using Galvanix.Scorm.Lmslib.Activity;
-using VIWIS.Utils;
+using WELRODOR.Utils;
 using System.Linq;
 
 namespace PrilaVia
@@ -25,7 +23,7 @@ namespace PrilaVia
         /// <summary>
         /// Item type
         /// </summary>
-        private const Viversa.Core.Enums.ItemType IMPORTITEM = ItemType.UnknownScoreableItem;
+        private const Veldabex.Core.Enums.ItemType IMPORTITEM = ItemType.UnknownScoreableItem;
 
         /// <summary>
         /// Identify the maximum period for the imported education time before the current date.
@@ -97,7 +95,7 @@ namespace PrilaVia
 
             // The end date is read by raw column position from the input line. The line must
             // therefore be at least as long as the ITEMENDDATE index (8), or the indexer throws.
-            DateTime? endDate = VIWIS.Utils.CommonHelper.GetDateFromString(inputLine[_colMapping["ITEMENDDATE"]]);
+            DateTime? endDate = WELRODOR.Utils.CommonHelper.GetDateFromString(inputLine[_colMapping["ITEMENDDATE"]]);
             // A record is dropped when its end date is missing or unparseable, or lies at or
             // before now minus the configured years. Example: with 3 years and a run on 2024-06-01
             // 10:00, an end date of 2021-06-01 00:00 is dropped and 2021-06-02 is kept.
@@ -204,8 +202,8 @@ namespace PrilaVia
                             // not by column name. A header with a different column order reads the
                             // wrong fields. GetDate(...).Value throws on an empty date, and that
                             // exception lands in the per-row catch below.
-                            DateTime startDate = VIWIS.Utils.CommonHelper.GetDate(_row[this._colMapping["ITEMSTARTDATE"]]).Value;
-                            DateTime endDate = VIWIS.Utils.CommonHelper.GetDate(_row[this._colMapping["ITEMENDDATE"]]).Value;
+                            DateTime startDate = WELRODOR.Utils.CommonHelper.GetDate(_row[this._colMapping["ITEMSTARTDATE"]]).Value;
+                            DateTime endDate = WELRODOR.Utils.CommonHelper.GetDate(_row[this._colMapping["ITEMENDDATE"]]).Value;
                             // bool.Parse and int.Parse throw on empty or malformed cells. Such a
                             // row is reported through the catch and skipped; the other rows still
                             // run.
@@ -221,7 +219,7 @@ namespace PrilaVia
                             learingTypeText = _row[this._colMapping["ITEMLEARNINGTYPE"]].ToString();
                             if (!string.IsNullOrEmpty(learingTypeText))
                             {
-                                foreach (KeyValuePair<string, Viversa.BizObjects.Mandator.LearningType> _learn in _learningTypes)
+                                foreach (KeyValuePair<string, Veldabex.BizObjects.Mandator.LearningType> _learn in _learningTypes)
                                 {
                                     // A learning type matches if either its current export key or
                                     // its V3 export key equals the text, ignoring case. This lets

@@ -1,4 +1,3 @@
-using Microsoft.Web.Services3.Messaging;
 using System;
 using System.Linq;
 using System.Data;

@@ -2,13 +2,13 @@ using System;
 using System.Data;
 using System.IO;
 using System.Text;
-using Viversa.BizObjects;
-using Viversa.Export;
-using Viversa.Export.Helper;
-using Viversa.BizObjects.Model.Exchangers;
-using VIWIS.Utils;
+using Veldabex.BizObjects;
+using Veldabex.Export;
+using Veldabex.Export.Helper;
+using Veldabex.BizObjects.Model.Exchangers;
+using WELRODOR.Utils;
 using PrilaVia.Objects;
-using PrilaVia.Service;
+using static PrilaVia.Service;
 using PrilaVia.Logic.Base;
 
 namespace PrilaVia

@@ -2,15 +2,15 @@ using System;
 using System.Data;
 using System.IO;
 using System.Text;
-using Viversa.BizObjects;
-using Viversa.Export;
-using Viversa.Export.Helper;
-using Viversa.BizObjects.Model.Exchangers;
-using VIWIS.Utils;
+using Veldabex.BizObjects;
+using Veldabex.Export;
+using Veldabex.Export.Helper;
+using Veldabex.BizObjects.Model.Exchangers;
+using WELRODOR.Utils;
 using PrilaVia.Objects;
 using System.IO.Compression;
 using System.Xml.Serialization;
-using PrilaVia.Service;
+using static PrilaVia.Service;
 using PrilaVia.Logic.Base;
 
 namespace PrilaVia
@@ -40,7 +40,7 @@ namespace PrilaVia
                 DataTable dtReturn = null;
                 dtReturn = (new CreditPointImportReader(this, ((ExchangerType)this._exchanger).Logic.ToString()).CreateDataStructure());
 
-                DataTable dtUsers = Viversa.BizObjects.BOUser.GDV.GetUsersWithVVID(this._mandator, this.QualificationId, this.Exchanger.MaxRecords);
+                DataTable dtUsers = Veldabex.BizObjects.BOUser.GDV.GetUsersWithVVID(this._mandator, this.QualificationId, this.Exchanger.MaxRecords);
                 if (dtUsers == null || dtUsers.Rows.Count == 0)
                 {
                     this.writeLog(ExchangerBase.ExchangerLogLevels.INFO, String.Format("There were no users found with VVID for retrieving scores via Webservice"));

@@ -2,8 +2,8 @@ using System;
 using System.Data;
 using System.IO;
 using System.Text;
-using Viversa.BizObjects;
-using Viversa.Export;
+using Veldabex.BizObjects;
+using Veldabex.Export;
 
 namespace PrilaVia
 {

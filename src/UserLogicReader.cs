@@ -1,6 +1,6 @@
 using System;
 using System.Data;
-using Viversa.BizObjects;
+using Veldabex.BizObjects;
 
 namespace PrilaVia
 {

@@ -1,9 +1,9 @@
 using System;
 using System.Collections;
 using System.Data;
-using Viversa.BizObjects;
-using Viversa.Export;
-using Viversa.Export.Helper;
+using Veldabex.BizObjects;
+using Veldabex.Export;
+using Veldabex.Export.Helper;
 using PrilaVia.Objects;
 namespace PrilaVia
 {

@@ -9,8 +9,7 @@ using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using Microsoft.Web.Services3;
-using Microsoft.Web.Services3.Security;
-using Veldabex.BizObjects.Mandator;
+using static Veldabex.BizObjects.Mandator;
 using Veldabex.Core;
 using WELRODOR.Utils;
 using System.Security.Cryptography.X509Certificates;
@@ -19,7 +18,6 @@ using System.Linq;
 using System.Security.Cryptography.Pkcs;
 using PrilaVia.Objects;
 using PrilaVia.Parameter;
-using PrilaVia.Parameter.CreditPoints;
 
 namespace PrilaVia
 {

@@ -3,8 +3,8 @@ using System.Data;
 using System.Linq;
 using System.Text;
 using Veldabex.BizObjects;
-using Veldabex.BizObjects.BOUser;
-using Veldabex.BizObjects.BOUser.GDV;
+using static Veldabex.BizObjects.BOUser;
+using static Veldabex.BizObjects.BOUser.GDV;
 using PrilaVia.Parameter;
 
 namespace PrilaVia.Objects

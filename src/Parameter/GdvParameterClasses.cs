@@ -2,7 +2,7 @@ using System;
 using System.Xml.Serialization;
 using PrilaVia.Objects;
 using Veldabex.BizObjects;
-using Veldabex.BizObjects.BOUser;
+using static Veldabex.BizObjects.BOUser;
 
 namespace PrilaVia.Parameter
 {
@@ -370,10 +370,10 @@ namespace PrilaVia.Parameter
 
                     
                     this.InternesPersonenkennzeichen = user.UserId.ToString();
-                    this.DatenuebermittlungsKennzeichen = user.TransmitionFlag ? eJaNeinSchluessel.Ja : eJaNeinSchluessel.Nein;
-                    this.DatenschutzKennzeichen = user.ProtectionFlag ? eJaNeinSchluessel.Ja : eJaNeinSchluessel.Nein;
-                    this.BenachrichtigungPerEmail = user.EMailNotification ? eJaNeinSchluessel.Ja : eJaNeinSchluessel.Nein;
-                    this.TpKennzeichen = user.TPService ? eJaNeinSchluessel.Ja : eJaNeinSchluessel.Nein;
+                    this.DatenuebermittlungsKennzeichen = user.TransmitionFlag ? eJaNeinSchluessel.ja : eJaNeinSchluessel.nein;
+                    this.DatenschutzKennzeichen = user.ProtectionFlag ? eJaNeinSchluessel.ja : eJaNeinSchluessel.nein;
+                    this.BenachrichtigungPerEmail = user.EMailNotification ? eJaNeinSchluessel.ja : eJaNeinSchluessel.nein;
+                    this.TpKennzeichen = user.TPService ? eJaNeinSchluessel.ja : eJaNeinSchluessel.nein;
                     // Only the Company contact type maps to Item002. Every other contact type maps
                     // to Item001.
                     if (user.ContactData.Type == ContactType.Company)

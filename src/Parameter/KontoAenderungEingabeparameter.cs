@@ -75,7 +75,7 @@ namespace PrilaVia.Parameter {
                     if (! string.IsNullOrEmpty(user.ContactData.Street)) this.Strasse = user.ContactData.Street;
                     if (! string.IsNullOrEmpty(user.ContactData.Number)) this.Hausnummer = user.ContactData.Number;
                     this.InternesPersonenkennzeichen = user.UserId.ToString();
-                    this.BenachrichtigungPerEmail = user.EMailNotification ? eJaNeinSchluessel.Item02 : eJaNeinSchluessel.Item01;
+                    this.BenachrichtigungPerEmail = user.EMailNotification ? eJaNeinSchluessel.ja : eJaNeinSchluessel.nein;
                     this.AdressTypSpecified = true;
                     if (user.ContactData.Type == BOUser.ContactType.Company) {
                         this.AdressTyp = eAdressTyp.Item002;

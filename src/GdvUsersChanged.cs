@@ -5,24 +5,22 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using PrilaVia.Logic.Base;
-using PrilaVia.Logic.User;
 using PrilaVia.Parameter;
 using PrilaVia.Objects;
-using PrilaVia.Service;
-using VIWIS.Utils;
-using Viversa.BizObjects;
-using Viversa.BizObjects.Model.Exchangers;
-using Viversa.Export;
-using Viversa.Export.Helper;
-using Viversa.Settings;
+using static PrilaVia.Service;
+using WELRODOR.Utils;
+using Veldabex.BizObjects;
+using Veldabex.BizObjects.Model.Exchangers;
+using Veldabex.Export;
+using Veldabex.Export.Helper;
 using System.Data.SqlTypes;
 
 namespace PrilaVia
 {
-    internal sealed class BrivovikUsersChanged : ExchangerBase
+    internal sealed class GdvUsersChanged : ExchangerBase
     {
         // cst
-        public BrivovikUsersChanged(Mandator mandator, string codeKey, Guid qualificationId)
+        public GdvUsersChanged(Mandator mandator, string codeKey, Guid qualificationId)
             : base(mandator, codeKey, qualificationId)
         { }
 
@@ -137,7 +135,7 @@ namespace PrilaVia
 
             if (executionType == ExecutionType.WebService)
             {
-                return BrivovikHelperMethods.checkWebservicePrecondition(_mandator, out _preConditionError);
+                return GdvHelperMethods.checkWebservicePrecondition(_mandator, out _preConditionError);
             }
             else
             {
@@ -196,7 +194,7 @@ namespace PrilaVia
                 {
                     writeLog(ExchangerLogLevels.INFO, String.Format("Updating single user via webservice execution intUserCn={0}", row["intUserCn"].ToString()));
                     // create the user object
-                    BrivoVikUser tmpUser = new BrivoVikUser(row);
+                    GdVUser tmpUser = new GdVUser(row);
                     // attention: no undefined rows possible - all there user are exported before with changes only!
 
                     if (tmpUser.loadExtendedData(this._mandator))

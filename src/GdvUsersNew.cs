@@ -4,30 +4,28 @@ using System.Data;
 using System.IO;
 using System.Text;
 using PrilaVia.Logic.Base;
-using PrilaVia.Logic.User;
 using PrilaVia.Parameter;
 using PrilaVia.Objects;
-using PrilaVia.Service;
-using VIWIS.Utils;
-using Viversa.BizObjects;
-using Viversa.BizObjects.Model.Exchangers;
-using Viversa.Export;
-using Viversa.Export.Helper;
-using Viversa.Settings;
+using static PrilaVia.Service;
+using WELRODOR.Utils;
+using Veldabex.BizObjects;
+using Veldabex.BizObjects.Model.Exchangers;
+using Veldabex.Export;
+using Veldabex.Export.Helper;
 
 namespace PrilaVia
 {
     /// <summary>
     /// Exporter for new users based on BRIVOVIK qualification content and VIVERSA execution logic
     /// </summary>
-    internal sealed class BrivovikUsersNew : ExchangerBase
+    internal sealed class GdvUsersNew : ExchangerBase
     {
         /******* local member scope *******/
 
         private bool paramOnlyUsersWithScores = true;
 
         /******* constructors *******/
-        public BrivovikUsersNew(Mandator mandator, string codeKey, Guid qualificationId, bool onlyUsersWithScores)
+        public GdvUsersNew(Mandator mandator, string codeKey, Guid qualificationId, bool onlyUsersWithScores)
             : base(mandator, codeKey, qualificationId)
         {
             // When true, only users that have scores are retrieved for the new-user export.
@@ -113,7 +111,7 @@ namespace PrilaVia
 
             if (executionType == ExecutionType.WebService)
             {
-                return BrivovikHelperMethods.checkWebservicePrecondition(_mandator, out _preConditionError);
+                return GdvHelperMethods.checkWebservicePrecondition(_mandator, out _preConditionError);
             }
             else
             {
@@ -179,7 +177,7 @@ namespace PrilaVia
                     writeLog(ExchangerLogLevels.INFO, String.Format("creating single user via webservice execution intUserCn={0}", row["intUserCn"].ToString()));
                     DataRow outputRow = null;
                     // create the user object
-                    BrivoVikUser tmpUser = new BrivoVikUser(row);
+                    GdVUser tmpUser = new GdVUser(row);
 
                     if (tmpUser.loadExtendedData(this._mandator))
                     {

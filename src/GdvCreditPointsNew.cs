@@ -5,20 +5,19 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using PrilaVia.Logic.Base;
-using PrilaVia.Logic.CreditPoint;
 using PrilaVia.Objects;
-using PrilaVia.Service;
-using VIWIS.Utils;
-using Viversa.BizObjects;
-using Viversa.BizObjects.Model.Exchangers;
-using Viversa.Export;
-using Viversa.Export.Helper;
+using static PrilaVia.Service;
+using WELRODOR.Utils;
+using Veldabex.BizObjects;
+using Veldabex.BizObjects.Model.Exchangers;
+using Veldabex.Export;
+using Veldabex.Export.Helper;
 
 namespace PrilaVia
 {
-    internal sealed class BrivovikCreditPointsNew : ExchangerBase
+    internal sealed class GdvCreditPointsNew : ExchangerBase
     {
-        public BrivovikCreditPointsNew(Mandator mandator, string codeKey, Guid qualificationId)
+        public GdvCreditPointsNew(Mandator mandator, string codeKey, Guid qualificationId)
             : base(mandator, codeKey, qualificationId)
         { }
 
@@ -108,7 +107,7 @@ namespace PrilaVia
 
             if (executionType == ExecutionType.WebService)
             {
-                return BrivovikHelperMethods.checkWebservicePrecondition(_mandator, out _preConditionError);
+                return GdvHelperMethods.checkWebservicePrecondition(_mandator, out _preConditionError);
             }
             else 
             {
@@ -175,7 +174,7 @@ namespace PrilaVia
                     writeLog(ExchangerLogLevels.INFO, String.Format("creating single score via webservice execution score_id={0}", row["scorebooking_id"].ToString()));
                     DataRow outputRow = null;
                     // create the user object
-                    BrivoVikUserCreditPoint tmpCreditPoints = new BrivoVikUserCreditPoint(row);
+                    GdVUserCreditPoint tmpCreditPoints = new GdVUserCreditPoint(row);
 
                     if (tmpCreditPoints.LoadContactData(this._mandator))
                     {

@@ -84,9 +84,9 @@ namespace PrilaVia
                 {
                     foreach (DataRow row in this._dtData.Rows)
                     {
-                        // The && short-circuits: after the first failed row, later rows are
-                        // skipped, not processed. Swapping the operands would process every row.
-                        ok = ok && WriteCancelationForBookingId(row);
+                        // Every row is processed even after a failure; one bad row only turns the
+                        // overall result false.
+                        if (!WriteCancelationForBookingId(row)) ok = false;
                     }
                 }
                 else

@@ -286,9 +286,8 @@ namespace PrilaVia {
         }
 
         private byte[] ConvertDataSetToByteArray(DataTable dataTable) {
-            // GetBuffer returns the whole internal buffer, which can be longer than the written
-            // CSV data.
-            return FileHandlerFactory.GetObject(Veldabex.Export.Helper.ExportFormat.CSV, dataTable, Encoding).DataStream.GetBuffer();
+            // Only the written CSV data is stored, not the rest of the stream's internal buffer.
+            return FileHandlerFactory.GetObject(Veldabex.Export.Helper.ExportFormat.CSV, dataTable, Encoding).DataStream.ToArray();
         }
 
         /// <summary>

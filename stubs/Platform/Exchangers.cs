@@ -20,7 +20,7 @@ namespace Veldabex.BizObjects.Model.Exchangers
             ExportFileName = row.Field<string>("ExportFileName");
             LoggingFileName = row.Field<string>("LoggingFileName");
             NeedsFeedback = row.Field<bool?>("NeedsFeedback") ?? false;
-            DropFolder = row.Field<string>("DropFolder");
+            DropFolder = Database.ResolvePath(row.Field<string>("DropFolder"));
             MaxRecords = row.Field<int?>("MaxRecords") ?? 0;
             Attributes = new Dictionary<string, object>();
             if (row["IgnoreEducationTimeOlderThan"] != DBNull.Value)

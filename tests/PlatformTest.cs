@@ -26,6 +26,7 @@ namespace PrilaVia.Tests
         {
             CultureInfo.DefaultThreadCurrentCulture = Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
             Database.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "platform.xml"));
+            Directory.CreateDirectory(Database.ResolvePath("drop"));
         }
 
         protected static Mandator Mandator

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Veldabex.BizObjects;
 using Veldabex.Export;
@@ -181,9 +182,11 @@ namespace PrilaVia
                         else
                         {
                             // Finds the formatted row for this booking by its register booking ID.
-                            // Quotes are doubled for the Select filter syntax. Indexing [0] throws
-                            // if no row matches.
-                            DataRow errorRow = this._dataError.Select("[WBD-Buchungs-ID] = '" + creditPoint.ExternalId.ToString().Replace("'", "''") + "'")[0];
+                            // Quotes are doubled for the Select filter syntax. A booking that the
+                            // load step left out of the output has no such row and is not sent.
+                            DataRow errorRow = this._dataError.Select("[WBD-Buchungs-ID] = '" + creditPoint.ExternalId.ToString().Replace("'", "''") + "'").FirstOrDefault();
+                            if (errorRow == null)
+                                continue;
                             if (!CreditPoint.Storno(this._mandator.ServiceSettings, ref creditPoint, out errorMessage))
                             {
                                 baseLogic.AddErrorMessage(ref errorRow, errorMessage);

@@ -173,9 +173,10 @@ namespace PrilaVia
                                         }
 
                                         // Person data comes from the first row of table 0 and is
-                                        // the same for every booking of this user.
+                                        // the same for every booking of this user. The V40
+                                        // structure names the qualification start Kontobeginn.
                                         addRow["Internes Personenkennzeichen"] = dtScoreRetrieve.Tables[0].Rows[0]["InternesPersonenkennzeichen"];
-                                        addRow["Beginn erste Zertifizierungsperiode"] = dtScoreRetrieve.Tables[0].Rows[0]["BeginnErsteZertifizierungsperiode"];
+                                        addRow["Kontobeginn"] = dtScoreRetrieve.Tables[0].Rows[0]["BeginnErsteZertifizierungsperiode"];
 
                                         // OrganisationsName is optional in the response and is
                                         // copied only when the column is present.

@@ -180,9 +180,11 @@ namespace PrilaVia
                     {
                         string message = String.Empty;
                         StopWatch swTimer = new StopWatch();
-                        // Expects _dataError to hold a row for every export id. An empty Select
-                        // result throws here and ends the whole loop.
-                        DataRow errorRow = this._dataError.Select("[interne Buchungs-ID] = '" + tmpCreditPoints.ExportId.ToString() + "'")[0];
+                        // A booking that the load step left out of the output (no register id,
+                        // not lockable) has no row in _dataError and is not sent.
+                        DataRow errorRow = this._dataError.Select("[interne Buchungs-ID] = '" + tmpCreditPoints.ExportId.ToString() + "'").FirstOrDefault();
+                        if (errorRow == null)
+                            continue;
 
                         // On failure the error row stays in _dataError with the message attached,
                         // so only failed bookings remain there.

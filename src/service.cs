@@ -403,23 +403,31 @@ namespace PrilaVia
                     errorMessage = string.Empty;
                     if (Service.PrepareRequest(settingData, out errorMessage))
                     {
-                        DataSet tempData = Service.ConvertSoapEnvelope(Service.Execute(settingData.Endpoints.CreateScore, ServiceSettings.Templates.CreditPoints.Create, createReq));
-                        if (tempData != null && tempData.Tables.Count > 0 && tempData.Tables[0].Rows.Count > 0 && tempData.Tables[0].Columns.Contains("WBDBuchungsId"))
+                        try
                         {
-                            creditPointData.ExternalId = tempData.Tables[0].Rows[0]["WBDBuchungsId"].ToString();
-                            // Kontobeginn is read without a column check. A response that has
-                            // WBDBuchungsId but not Kontobeginn throws here.
-                            creditPointData.AccountCreationDate = CommonHelper.GetDate(tempData.Tables[0].Rows[0]["Kontobeginn"]);
-                            // As with user creation, an empty booking id counts as failure.
-                            success = creditPointData.ExternalId != string.Empty;
-                            if (!success)
+                            DataSet tempData = Service.ConvertSoapEnvelope(Service.Execute(settingData.Endpoints.CreateScore, ServiceSettings.Templates.CreditPoints.Create, createReq));
+                            if (tempData != null && tempData.Tables.Count > 0 && tempData.Tables[0].Rows.Count > 0 && tempData.Tables[0].Columns.Contains("WBDBuchungsId"))
+                            {
+                                creditPointData.ExternalId = tempData.Tables[0].Rows[0]["WBDBuchungsId"].ToString();
+                                // Kontobeginn is read without a column check. A response that has
+                                // WBDBuchungsId but not Kontobeginn throws here.
+                                creditPointData.AccountCreationDate = CommonHelper.GetDate(tempData.Tables[0].Rows[0]["Kontobeginn"]);
+                                // As with user creation, an empty booking id counts as failure.
+                                success = creditPointData.ExternalId != string.Empty;
+                                if (!success)
+                                {
+                                    errorMessage = DataSetToErroMessage(tempData, "WBDBuchungsId");
+                                }
+                            }
+                            else
                             {
                                 errorMessage = DataSetToErroMessage(tempData, "WBDBuchungsId");
                             }
                         }
-                        else
+                        catch (Exception ex)
                         {
-                            errorMessage = DataSetToErroMessage(tempData, "WBDBuchungsId");
+                            // A refused request (SOAP fault) becomes the message, as for users.
+                            errorMessage = ex.ToString();
                         }
                     }
                 }
@@ -444,16 +452,24 @@ namespace PrilaVia
                     errorMessage = string.Empty;
                     if (Service.PrepareRequest(settingData, out errorMessage))
                     {
-                        DataSet tempData = Service.ConvertSoapEnvelope(Service.Execute(settingData.Endpoints.CancelScore, ServiceSettings.Templates.CreditPoints.Strono, createReq));
-                        if (tempData != null && tempData.Tables.Count > 0 && tempData.Tables[0].Rows.Count > 0 && tempData.Tables[0].Columns.Contains("WBDBuchungsId"))
+                        try
                         {
-                            // The same unchecked Kontobeginn read as in Create applies here.
-                            creditPointData.AccountCreationDate = CommonHelper.GetDate(tempData.Tables[0].Rows[0]["Kontobeginn"]);
-                            success = true;
+                            DataSet tempData = Service.ConvertSoapEnvelope(Service.Execute(settingData.Endpoints.CancelScore, ServiceSettings.Templates.CreditPoints.Strono, createReq));
+                            if (tempData != null && tempData.Tables.Count > 0 && tempData.Tables[0].Rows.Count > 0 && tempData.Tables[0].Columns.Contains("WBDBuchungsId"))
+                            {
+                                // The same unchecked Kontobeginn read as in Create applies here.
+                                creditPointData.AccountCreationDate = CommonHelper.GetDate(tempData.Tables[0].Rows[0]["Kontobeginn"]);
+                                success = true;
+                            }
+                            else
+                            {
+                                errorMessage = DataSetToErroMessage(tempData, "WBDBuchungsId");
+                            }
                         }
-                        else
+                        catch (Exception ex)
                         {
-                            errorMessage = DataSetToErroMessage(tempData, "WBDBuchungsId");
+                            // A refused request (SOAP fault) becomes the message, as for users.
+                            errorMessage = ex.ToString();
                         }
                     }
                 }

@@ -38,6 +38,7 @@ namespace GdvRegister
         // Token to the partner id it was issued for and its expiry.
         private readonly Dictionary<string, Tuple<string, DateTime>> _tokens = new Dictionary<string, Tuple<string, DateTime>>();
         private readonly Random _random = new Random();
+        private volatile bool _closed;
 
         /// <summary>
         /// Starts from the persons and bookings of the seed file, if one is given.
@@ -68,14 +69,15 @@ namespace GdvRegister
             _listener.Start();
             new Thread(() =>
             {
-                while (_listener.IsListening)
+                while (!_closed)
                 {
                     try
                     {
                         Handle(_listener.GetContext());
                     }
-                    catch (HttpListenerException)
+                    catch (Exception) when (_closed)
                     {
+                        // Closed while waiting for a request.
                     }
                 }
             }) { IsBackground = true }.Start();
@@ -83,6 +85,7 @@ namespace GdvRegister
 
         public void Dispose()
         {
+            _closed = true;
             _listener.Close();
         }
 

@@ -18,7 +18,7 @@ namespace Veldabex.BizObjects
         /// </summary>
         public static bool MarkScoreAsExported(Guid exchangerId, Guid scoreBookingId, int userId)
         {
-            if (Database.Rows("ScoreExport").Any(r => r.Field<Guid>("ExchangerId") == exchangerId && r.Field<Guid>("ScoreId") == scoreBookingId))
+            if (IsExported(exchangerId, scoreBookingId))
                 return false;
             Database.AddRow("ScoreExport", exchangerId, scoreBookingId, userId, DateTime.Now);
             return true;
@@ -73,6 +73,11 @@ namespace Veldabex.BizObjects
             return id;
         }
 
+        private static bool IsExported(Guid exchangerId, Guid scoreId)
+        {
+            return Database.Rows("ScoreExport").Any(r => r.Field<Guid>("ExchangerId") == exchangerId && r.Field<Guid>("ScoreId") == scoreId);
+        }
+
         internal static DataRow Score(Guid scoreId)
         {
             return Database.Rows("Score").FirstOrDefault(r => r.Field<Guid>("Id") == scoreId);
@@ -110,7 +115,7 @@ namespace Veldabex.BizObjects
                     Guid? stornoOf = score.Field<Guid?>("StornoOf");
                     if (score.Field<Guid>("QualificationId") != qualificationId || stornoOf.HasValue != storno || user == null
                         || user.Field<Guid>("MandatorId") != mandator.Id || !string.IsNullOrEmpty(score.Field<string>("AcknowledgementInfo"))
-                        || Database.Rows("ScoreExport").Any(r => r.Field<Guid>("ExchangerId") == exchangerId && r.Field<Guid>("ScoreId") == score.Field<Guid>("Id")))
+                        || IsExported(exchangerId, score.Field<Guid>("Id")))
                         continue;
                     if (maxRecords > 0 && scores.Rows.Count >= maxRecords)
                         break;
@@ -209,13 +214,18 @@ namespace Veldabex.BizObjects
             return 0;
         }
 
+        internal static DataRow Item(Guid externalItemId)
+        {
+            return Database.Rows("ExternalItem").FirstOrDefault(r => r.Field<Guid>("Id") == externalItemId);
+        }
+
         /// <summary>
         /// Completes the item for the users in the given period, which books their scores in the
         /// item's qualification; without newAssignment a user who completed it already is left.
         /// </summary>
         public static bool AssignUsers(Guid externalItemId, AppUser executingUser, List<int> userIds, bool newAssignment, DateTime startDate, DateTime endDate)
         {
-            DataRow item = Database.Rows("ExternalItem").FirstOrDefault(r => r.Field<Guid>("Id") == externalItemId);
+            DataRow item = Item(externalItemId);
             if (item == null)
                 return false;
             string learningType = Database.Rows("LearningType").Where(r => r.Field<int>("ReferenceId") == item.Field<int>("LearningType"))
@@ -235,7 +245,7 @@ namespace Veldabex.BizObjects
     {
         public static bool AssignItemToQualification(Guid qualificationId, Guid externalItemId)
         {
-            DataRow item = Database.Rows("ExternalItem").FirstOrDefault(r => r.Field<Guid>("Id") == externalItemId);
+            DataRow item = BOExternalItems.Item(externalItemId);
             if (item == null)
                 return false;
             item["QualificationId"] = qualificationId;

@@ -43,6 +43,15 @@ namespace Veldabex.BizObjects
             return Database.Rows("User").FirstOrDefault(r => r.Field<int>("UserId") == userId);
         }
 
+        /// <summary>
+        /// The user, when it belongs to the mandator.
+        /// </summary>
+        private static DataRow Find(int userId, Guid mandatorId)
+        {
+            DataRow user = Find(userId);
+            return user != null && user.Field<Guid>("MandatorId") == mandatorId ? user : null;
+        }
+
         public static class GDV
         {
             /// <summary>
@@ -125,8 +134,8 @@ namespace Veldabex.BizObjects
             /// </summary>
             public bool LoadDataFromDatabase()
             {
-                DataRow user = Find(_userId);
-                if (user == null || user.Field<Guid>("MandatorId") != _mandatorId)
+                DataRow user = Find(_userId, _mandatorId);
+                if (user == null)
                     return false;
                 ContactType type;
                 if (Enum.TryParse(user.Field<string>("ContactType"), out type))
@@ -165,8 +174,8 @@ namespace Veldabex.BizObjects
 
             public bool LoadDataFromDatabase()
             {
-                DataRow user = Find(_userId);
-                if (user == null || user.Field<Guid>("MandatorId") != _mandatorId)
+                DataRow user = Find(_userId, _mandatorId);
+                if (user == null)
                     return false;
                 DataTransmission = user.Field<bool?>("DataTransmission") ?? false;
                 DataProtection = user.Field<bool?>("DataProtection") ?? false;

@@ -15,6 +15,10 @@ namespace PrilaVia {
 
         protected const char DELIMITER = ';';
         protected bool _ignoreHeader;
+        /// <summary>
+        /// The file's header, by which the fields of each line are matched to the columns.
+        /// </summary>
+        protected string[] _headerLine;
         protected string _exchangerLogic = string.Empty;
 
         protected ExchangerBase _baseObject;
@@ -131,8 +135,12 @@ namespace PrilaVia {
                             try {
                                 cntImportedFiles = cntImportedFiles + 1;
                                 List<object> fieldsTemp = fields.ToList<object>();
-                                // Extra trailing fields are dropped so the row fits the column
-                                // count; fields are matched by position, not by header name.
+                                // Fields are matched to the columns by header name, so extra
+                                // header columns are ignored; a column the header doesn't name
+                                // takes the field at its position. Extra trailing fields are
+                                // dropped so the row fits the column count.
+                                if (_headerLine != null)
+                                    fieldsTemp = _dtData.Columns.Cast<DataColumn>().Select(c => (object)fields[Array.IndexOf(_headerLine, c.ColumnName) >= 0 ? Array.IndexOf(_headerLine, c.ColumnName) : c.Ordinal]).ToList();
                                 while (fieldsTemp.Count > _dtData.Columns.Count)
                                     fieldsTemp.RemoveAt(fieldsTemp.Count - 1);
                                 _dtData.Rows.Add(fieldsTemp.ToArray());
@@ -146,6 +154,7 @@ namespace PrilaVia {
                         // Only the first line is treated as header when _ignoreHeader was set;
                         // returns false before any data row if the structure cannot be built or
                         // the header is too short.
+                        _headerLine = fields;
                         _dtData = DetectStructureFromHeader(fields);
                         if (_dtData == null || !isValidCSVFile(fields))
                             return false;

@@ -93,9 +93,11 @@ namespace PrilaVia
                 return base.isValidCSVLine(inputLine, currentLine);
             }
 
-            // The end date is read by raw column position from the input line. The line must
-            // therefore be at least as long as the ITEMENDDATE index (8), or the indexer throws.
-            DateTime? endDate = WELRODOR.Utils.CommonHelper.GetDateFromString(inputLine[_colMapping["ITEMENDDATE"]]);
+            // The end date is read from the input line's field under the column's header name, or
+            // by raw column position when the header doesn't name it. The line must therefore be
+            // long enough for that field, or the indexer throws.
+            int endDateField = Array.IndexOf(_headerLine, _dtData.Columns[_colMapping["ITEMENDDATE"]].ColumnName);
+            DateTime? endDate = WELRODOR.Utils.CommonHelper.GetDateFromString(inputLine[endDateField >= 0 ? endDateField : _colMapping["ITEMENDDATE"]]);
             // A record is dropped when its end date is missing or unparseable, or lies at or
             // before now minus the configured years. Example: with 3 years and a run on 2024-06-01
             // 10:00, an end date of 2021-06-01 00:00 is dropped and 2021-06-02 is kept.
@@ -199,8 +201,8 @@ namespace PrilaVia
                             registerNumber = _row[this._colMapping["USERREGISTERNUMBER"]].ToString().Trim();
                             itemTitle = _row[this._colMapping["ITEMTITLE"]].ToString().Trim();
                             // Every value is read by the fixed column positions in _colMapping,
-                            // not by column name. A header with a different column order reads the
-                            // wrong fields. GetDate(...).Value throws on an empty date, and that
+                            // not by column name; the reader put each field under its header's
+                            // column. GetDate(...).Value throws on an empty date, and that
                             // exception lands in the per-row catch below.
                             DateTime startDate = WELRODOR.Utils.CommonHelper.GetDate(_row[this._colMapping["ITEMSTARTDATE"]]).Value;
                             DateTime endDate = WELRODOR.Utils.CommonHelper.GetDate(_row[this._colMapping["ITEMENDDATE"]]).Value;
@@ -669,7 +671,7 @@ namespace PrilaVia
         private void CreateDefaultColumnMapping()
         {
             _colMapping.Clear();
-            // These indexes are positions in the file, not names. They fit the V30 order, where
+            // These indexes are column positions, not names. They fit the V30 order, where
             // for example position 0 is the adviser id, 4 the booking id and 11 the internal
             // booking id. V40 keeps those positions because it only renames columns and appends
             // the new ones.
@@ -765,8 +767,8 @@ namespace PrilaVia
                 bool isValidStructure = true;
 
                 // The header may have extra columns, but it must contain every column name of the
-                // structure with exact, case-sensitive spelling. Order is not checked here,
-                // although the column mapping depends on it.
+                // structure with exact, case-sensitive spelling. Order is not checked here; the
+                // fields are matched to the columns by header name when they are read.
                 if (cols.Length >= Structure.Columns.Count)
                 {
                     foreach (DataColumn column in Structure.Columns)

@@ -124,14 +124,20 @@ namespace PrilaVia
 
             string registerNr = row[COL_VVID].ToString().Trim();
             
-            // Throws on an empty or unparsable start date, and Guid throws on a malformed internal
-            // ID; both abort the loop in WriteFeedback for all remaining rows.
-            DateTime qualificationStart = DateTime.Parse(row[COL_QUALIFICATIONSTART].ToString());
+            // An empty start date stays null, as the column allows. A malformed internal ID fails
+            // only this row.
+            DateTime? qualificationStart = row[COL_QUALIFICATIONSTART] == DBNull.Value ? (DateTime?)null : DateTime.Parse(row[COL_QUALIFICATIONSTART].ToString());
             string externalScorId = row[COL_CPPID].ToString();
-            Guid userCreditPointsId = new Guid(row[COL_INTERNALCPID].ToString());
+            Guid userCreditPointsId;
          
+            if (!Guid.TryParse(row[COL_INTERNALCPID].ToString(), out userCreditPointsId))
+            {
+                this._baseObject.writeLog(ExchangerBase.ExchangerLogLevels.WARN, string.Format("The given internal booking ID ({0}) isn't valid for updating the ExternalId ({1})",
+                                                                                                row[COL_INTERNALCPID].ToString(),
+                                                                                                externalScorId));
+            }
             // Advisors are matched by trimmed register number within the current mandator only.
-            if (Veldabex.BizObjects.BOUser.SelectByRegisterNumber(registerNr, this._baseObject.Mandator.Id, out userId))
+            else if (Veldabex.BizObjects.BOUser.SelectByRegisterNumber(registerNr, this._baseObject.Mandator.Id, out userId))
             {
                 switch (Veldabex.BizObjects.BOCreditPoints.AssignExternalScoreId(this._baseObject.Id, userCreditPointsId, externalScorId, userId, qualificationStart, this._baseObject.ExecutedUser.UserId))
                 {

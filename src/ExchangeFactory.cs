@@ -55,7 +55,7 @@ namespace PrilaVia {
             } catch (Exception ex) {
                 // Every failure, including an unknown key, is logged as fatal and rethrown to the
                 // caller.
-                log.FatalFormat("Unhandled Exception for Exchanger {0} in Qualification {1}", codeKey, qualificationId.ToString(), ex);
+                log.Fatal(string.Format("Unhandled Exception for Exchanger {0} in Qualification {1}", codeKey, qualificationId.ToString()), ex);
                 throw;
             }
 

@@ -302,22 +302,25 @@ namespace PrilaVia {
             // exchanger also sees it.
             if (!IsRunning) {
                 BOExchanger.ChangeExchangerState(_exchangerQualificationId, true);
-                _userId = user;
+                try {
+                    _userId = user;
 
-                logExporterStart(user);
+                    logExporterStart(user);
 
-                if (!this.checkExporterPreconditions(_executionType))
-                    this.writeLog(ExchangerLogLevels.INFO,
-                        string.Format("checking precondition for user initiated export failed (obsolete): {0}",
-                        this._preConditionError));
+                    if (!this.checkExporterPreconditions(_executionType))
+                        this.writeLog(ExchangerLogLevels.INFO,
+                            string.Format("checking precondition for user initiated export failed (obsolete): {0}",
+                            this._preConditionError));
 
-                loadData();
-                handler = ManualRunImpl(user);
+                    loadData();
+                    handler = ManualRunImpl(user);
 
-                logExporterEnd(ExecutionType.CSV);
-                // Only reset on the normal path; an exception from loading or the subclass leaves
-                // the state flagged as running.
-                BOExchanger.ChangeExchangerState(_exchangerQualificationId, false);
+                    logExporterEnd(ExecutionType.CSV);
+                } finally {
+                    // Also reset when loading or the subclass throws, so the exchanger doesn't
+                    // stay flagged as running.
+                    BOExchanger.ChangeExchangerState(_exchangerQualificationId, false);
+                }
             } else
                 throw new DuplicateException();
 
@@ -334,19 +337,23 @@ namespace PrilaVia {
 
             if (!IsRunning) {
                 BOExchanger.ChangeExchangerState(_exchangerQualificationId, true);
-                logExporterStart(user);
+                try {
+                    logExporterStart(user);
 
-                if (!this.checkExporterPreconditions(_executionType))
-                    this.writeLog(ExchangerLogLevels.FATAL,
-                        string.Format("problems starting the logic due of failed precodintions: {0}",
-                        this._preConditionError));
-                else {
-                    loadData();
-                    JobRunImpl(user);
+                    if (!this.checkExporterPreconditions(_executionType))
+                        this.writeLog(ExchangerLogLevels.FATAL,
+                            string.Format("problems starting the logic due of failed precodintions: {0}",
+                            this._preConditionError));
+                    else {
+                        loadData();
+                        JobRunImpl(user);
+                    }
+
+                    logExporterEnd(ExecutionType.WebService);
+                } finally {
+                    // As in Run, an exception doesn't leave the exchanger flagged as running.
+                    BOExchanger.ChangeExchangerState(_exchangerQualificationId, false);
                 }
-
-                logExporterEnd(ExecutionType.WebService);
-                BOExchanger.ChangeExchangerState(_exchangerQualificationId, false);
             } else
                 throw new DuplicateException();
         }

@@ -167,9 +167,10 @@ namespace PrilaVia
                                             addRow["Storno Nutzer-ID"] = scoreRow["StornoNutzerId"];
                                             addRow["Storno Organisations-ID"] = scoreRow["StornoOrganisationsId"];
                                             addRow["Stornodatum"] = scoreRow["StornoDatum"];
-                                            // The organisation-name column is filled from
-                                            // StornoNutzerId.
-                                            addRow["Storno-OrganisationsName"] = scoreRow["StornoNutzerId"];
+                                            // The cancelling organisation's name is optional in
+                                            // the response, as OrganisationsName below.
+                                            if (scoreRow.Table.Columns.Contains("StornoOrganisationsName"))
+                                                addRow["Storno-OrganisationsName"] = scoreRow["StornoOrganisationsName"];
                                         }
 
                                         // Person data comes from the first row of table 0 and is

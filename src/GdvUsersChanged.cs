@@ -114,7 +114,7 @@ namespace PrilaVia
                 }
 
                 // The web service path iterates the raw user rows, and the formatted rows serve as
-                // the per-user error list.
+                // the per-user error list of the users to send.
                 if (this._executionType == ExecutionType.WebService)
                 {
                     // - backup data structure in _dataError structure -> will be created on feedback file while importing data for determine no lock
@@ -201,9 +201,11 @@ namespace PrilaVia
                     {
                         string message = String.Empty;
                         StopWatch swTimer = new StopWatch();
-                        // Each user must have a row in _dataError keyed by user id. No match
-                        // throws and stops the loop.
-                        DataRow errorRow = this._dataError.Select("[Internes Personenkennzeichen] = '" + tmpUser.UserId.ToString() + "'")[0];
+                        // A user that the load step left out of the output (not lockable, or not
+                        // added) has no row in _dataError keyed by user id and is not sent.
+                        DataRow errorRow = this._dataError.Select("[Internes Personenkennzeichen] = '" + tmpUser.UserId.ToString() + "'").FirstOrDefault();
+                        if (errorRow == null)
+                            continue;
 
                         // Rows still left in _dataError after the loop are the users whose edit
                         // failed.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Text;
 using PrilaVia.Logic.Base;
 using PrilaVia.Parameter;
@@ -89,8 +90,8 @@ namespace PrilaVia
                     }
                 }
 
-                // For web service runs, _data keeps the raw user rows to send and _dataError keeps
-                // one formatted row per user for error tracking.
+                // For web service runs, _data keeps the raw user rows and _dataError keeps one
+                // formatted row for each user to send, for error tracking.
                 if (this._executionType == ExecutionType.WebService)
                 {
                     // - backup data structure in _dataError structure -> will be created on feedback file while importing data for determine no lock
@@ -184,8 +185,11 @@ namespace PrilaVia
                         StopWatch swTimer = new StopWatch();
                         string message = String.Empty;
                         outputRow = null;
-                        // The Select must find a row for the user id; an empty result throws.
-                        DataRow errorRow = this._dataError.Select("[Internes Personenkennzeichen] = '" + tmpUser.UserId.ToString() + "'")[0];
+                        // A user that the load step left out of the output (not lockable, or not
+                        // added) has no row in _dataError and is not sent.
+                        DataRow errorRow = this._dataError.Select("[Internes Personenkennzeichen] = '" + tmpUser.UserId.ToString() + "'").FirstOrDefault();
+                        if (errorRow == null)
+                            continue;
 
                         if (!User.Create(_mandator.ServiceSettings, ref tmpUser, out message))
                         {

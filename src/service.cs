@@ -23,14 +23,16 @@ namespace PrilaVia
 {
     /// <summary>
     /// Static entry point for the service calls. Every call runs PrepareRequest first, which stores
-    /// the assertion in a static field shared by all callers in the process, and then Execute
-    /// inserts that assertion into the request.
+    /// the assertion in a static field of the calling thread, and then Execute inserts that
+    /// assertion into the request.
     /// </summary>
     public class Service
     {
         /// <summary>
-        /// <SAMLAssertion Value for requests/>
+        /// <SAMLAssertion Value for requests/>, one per thread, so that a call running at the
+        /// same time for another mandator can't replace it between PrepareRequest and Execute.
         /// </summary>
+        [ThreadStatic]
         static XmlElement _assertion = null;
 
         /// <summary>
@@ -57,11 +59,13 @@ namespace PrilaVia
                         {
                             // Reading SAMLAssertion can start the challenge and signing steps
                             // again if the stored response is missing or expired. It returns only
-                            // the EncryptedAssertion element, as an XmlElement. The value goes
-                            // into the static field, so a later PrepareRequest replaces it for
-                            // every caller.
+                            // the EncryptedAssertion element, as an XmlElement, or null when that
+                            // failed. The value goes into the thread's static field, so a later
+                            // PrepareRequest on the same thread replaces it.
                             _assertion = _token.SAMLAssertion;
-                            success = true;
+                            success = _assertion != null;
+                            if (!success)
+                                errorMessage = _token.LastError.ErrorMessage;
                         }
                         else
                         {
@@ -556,7 +560,7 @@ namespace PrilaVia
             {
                 XNamespace ns = NAMESPACE;
                 XElement current = null;
-                if (error.Elements(ns + "SessionId") != null)
+                if (error.Element(ns + "SessionId") != null)
                 {
                     _sessionId = error.Element(ns + "SessionId").Value.ToString();
                 }
@@ -658,13 +662,13 @@ namespace PrilaVia
             get
             {
                 // Refreshes the token when none is stored or it has expired. A refresh runs both
-                // handshake steps again. If either fails, LastError is replaced by an
-                // empty-message error and null is returned.
+                // handshake steps again with the certificate already loaded. If either fails,
+                // LastError keeps that step's error and null is returned.
                 if (_requestSAMLAssertion == null || SAMLAssertionExired())
                 {
                     if (!InquireToken() || !SignChallenge())
                     {
-                        _lastError = new ISTSError(new Exception(""));
+                        _lastError = _lastError ?? new ISTSError(new Exception(""));
                         return null;
                     }
                 }
@@ -712,8 +716,8 @@ namespace PrilaVia
 
         /// <summary>
         /// Step flags for the handshake. They are reset by prepareRequestChain at the start of
-        /// every InquireToken, so a new challenge always makes the certificate step be run again
-        /// before signing.
+        /// every InquireToken, but for the certificate step, so a new challenge is signed with the
+        /// certificate that was loaded and checked before.
         /// </summary>
         private SortedDictionary<string, bool> _tokenChain = new SortedDictionary<string, bool>();
 
@@ -737,14 +741,16 @@ namespace PrilaVia
         }
 
         /// <summary>
-        /// All flags start false. Only the keys added here are checked before signing.
+        /// All flags start false, but the certificate step keeps its last result. Only the keys
+        /// added here are checked before signing.
         /// </summary>
         void prepareRequestChain()
         {
+            bool certificatePrepared = _tokenChain.ContainsKey("PrepareCertificate") && _tokenChain["PrepareCertificate"];
             _tokenChain = new SortedDictionary<string, bool>();
             _tokenChain.Add("IssueToken", false);
             _tokenChain.Add("IssueTokenResponse", false);
-            _tokenChain.Add("PrepareCertificate", false);
+            _tokenChain.Add("PrepareCertificate", certificatePrepared);
             _tokenChain.Add("SignChallenge", false);
             _tokenChain.Add("SignChallengResponse", false);
         }
@@ -871,9 +877,10 @@ namespace PrilaVia
         {
             bool success = false;
             // Exportable is required because SignChallenge exports the private key with
-            // ToXmlString(true). A missing file or wrong password throws from this constructor to
+            // ToXmlString(true). The key isn't persisted, so loading it for every request leaves no
+            // key files behind. A missing file or wrong password throws from this constructor to
             // the caller.
-            X509Certificate2 certifikat = new X509Certificate2(certificatePath, certificatePassword, (X509KeyStorageFlags.MachineKeySet) | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+            X509Certificate2 certifikat = new X509Certificate2(certificatePath, certificatePassword, (X509KeyStorageFlags.MachineKeySet) | X509KeyStorageFlags.Exportable);
 
             _tokenChain["PrepareCertificate"] = false;
             if (certifikat != null)

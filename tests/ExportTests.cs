@@ -87,6 +87,11 @@ namespace PrilaVia.Tests
             Assert.Throws<DuplicateException>(() => exchanger.Run(Admin));
             exchanger.ChangeExchangerState(false);
             Assert.NotNull(exchanger.Run(Admin));
+
+            // A run that fails doesn't leave the exchanger flagged as running.
+            Database.Rows("Exchanger").Single(r => r.Field<string>("Codekey") == "GDVUSERSNEW")["DropFolder"] = "missing";
+            Assert.Throws<DirectoryNotFoundException>(() => Create("GDVUSERSNEW").Run(Admin));
+            Assert.NotNull(exchanger.Run(Admin));
         }
     }
 }

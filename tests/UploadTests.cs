@@ -18,6 +18,11 @@ namespace PrilaVia.Tests
 
             Assert.Equal("20000002-000002-22", User(2)["RegisterNumber"]);
             Assert.StartsWith("gut beraten-ID;Vorname;", Stored("DataFileId"));
+
+            // Fields are matched to the columns by the header's names, extra columns are ignored.
+            Assert.True(Upload("GDVUSERSNEW", "Internes Personenkennzeichen;gut beraten-ID;Bemerkung;Vorname;Nachname;Geburtsdatum;Anlage Datum\n" +
+                "3;20000003-000003-33;neu;Bernd;Claus;20.07.1975;14.12.2026\n", out message));
+            Assert.Equal("20000003-000003-33", User(3)["RegisterNumber"]);
         }
 
         [Fact]
@@ -43,6 +48,14 @@ namespace PrilaVia.Tests
             DataRow score = Score("5c000000-0000-4000-8000-000000000002");
             Assert.Equal("100000000010", score["AcknowledgementInfo"]);
             Assert.Equal(new DateTime(2025, 1, 1), score["QualificationStart"]);
+
+            // A malformed internal booking ID fails its row only.
+            Assert.False(Upload("GDVCREDITPOINTS", "WBDBuchungsId;gutberatenId;Internes Personenkennzeichen;interne BuchungsID;Kontobeginn\n" +
+                "100000000011;10000001-000001-01;4;5c000000-0000-4000;01.01.2025\n" +
+                "100000000012;10000001-000001-01;4;5c000000-0000-4000-8000-000000000002;01.01.2025\n", out message));
+            Assert.Contains("PARTIALLY SUCCEEDED", message);
+            Assert.Contains("The given internal booking ID (5c000000-0000-4000) isn't valid", Stored("LogFileId"));
+            Assert.Equal("100000000012", score["AcknowledgementInfo"]);
         }
 
         [Fact]

@@ -5,8 +5,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using GdvRegister;
 using PrilaVia.Objects;
+using PrilaVia.Parameter;
+using Veldabex.BizObjects;
 using Veldabex.Core;
 using Xunit;
 
@@ -72,6 +75,10 @@ namespace PrilaVia.Tests
         [Fact]
         public void NewUsersJobRegistersTheUsersAndKeepsTheFailedOnesWithTheirError()
         {
+            // A user the load step leaves out of the output (no country) isn't sent.
+            Database.AddRow("User", 7, Mandator.Id, 2, "Gerd", "Hahn", new DateTime(1982, 2, 2));
+            Database.AddRow("QualificationMember", Qualification, 7);
+
             JobRun("GDVJOBUSERSNEW");
 
             foreach (int userId in new[] { 2, 3 })
@@ -81,6 +88,8 @@ namespace PrilaVia.Tests
                 Assert.Equal(userId.ToString(), _register.Data.Tables["Person"].AsEnumerable().Single(p => p.Field<string>("gutberatenId") == registerId)["InternesPersonenkennzeichen"]);
             }
             Assert.Equal(DBNull.Value, User(6)["RegisterNumber"]);
+            Assert.Equal(DBNull.Value, User(7)["RegisterNumber"]);
+            Assert.Equal(4, _register.Data.Tables["Person"].Rows.Count);
             string errors = Stored("ErrorFileId");
             Assert.Contains(";Eva;Fuchs;", errors);
             Assert.Contains("Missing mandatory fields (Authentification Phone for this User (6 - Fuchs Eva) is empty!", errors);
@@ -90,10 +99,13 @@ namespace PrilaVia.Tests
         public void ChangedUsersJobSendsTheChangedUsers()
         {
             User(4)["Lastname"] = "Dorn-Weber";
+            User(5)["Lastname"] = "Ernst-Neu";
+            User(5)["Country"] = DBNull.Value;
 
             JobRun("GDVUSERSCHANGED");
 
             Assert.Equal("Dorn-Weber", _register.Data.Tables["Person"].AsEnumerable().Single(p => p.Field<string>("gutberatenId") == "10000001-000001-01")["Name"]);
+            Assert.Equal("Ernst", _register.Data.Tables["Person"].AsEnumerable().Single(p => p.Field<string>("gutberatenId") == "10000002-000002-02")["Name"]);
             Assert.Equal(1, Stored("ErrorFileId").Split('\n').Count(line => line.Length > 0));
         }
 
@@ -107,6 +119,18 @@ namespace PrilaVia.Tests
             Assert.Equal(new DateTime(2025, 1, 1), reported["QualificationStart"]);
             Assert.Equal(DBNull.Value, Score("5c000000-0000-4000-8000-000000000001")["AcknowledgementInfo"]);
             Assert.Equal(4, _register.Data.Tables["Booking"].Rows.Count);
+        }
+
+        [Fact]
+        public void CreditPointsJobAcknowledgesABookingWhoseAccountStartTheRegisterLeavesEmpty()
+        {
+            _register.Data.Tables["Person"].AsEnumerable().Single(p => p.Field<string>("gutberatenId") == "10000001-000001-01")["Kontobeginn"] = "";
+
+            JobRun("GDVCREDITPOINTS");
+
+            DataRow reported = Score("5c000000-0000-4000-8000-000000000002");
+            Assert.False(reported.IsNull("AcknowledgementInfo"));
+            Assert.Equal(DBNull.Value, reported["QualificationStart"]);
         }
 
         [Fact]
@@ -133,6 +157,7 @@ namespace PrilaVia.Tests
             Assert.Equal(new object[] { 5, 180, "Presence", "Consulting", new DateTime(2024, 1, 1) },
                 new[] { booked["UserId"], booked["EducationTime"], booked["LearningType"], booked["LearningContent"], booked["QualificationStart"] });
             Assert.Equal(new[] { 60, -60 }, Database.Rows("Score").Where(r => r.Field<string>("AcknowledgementInfo") == "200000000002").Select(r => r.Field<int>("EducationTime")));
+            Assert.Contains(";True;2026-11-05;Verlag Süd;U3;88888;", Stored("DataFileId"));
         }
 
         [Fact]
@@ -165,6 +190,33 @@ namespace PrilaVia.Tests
             Assert.True(token.SignChallenge());
             Assert.False(token.SignChallenge());
             Assert.Equal("No challenge was issued in this session", token.LastError.ErrorMessage);
+
+            // Reading the assertion signs in again when none is stored, with the certificate loaded.
+            token = new ISTS(Mandator.ServiceSettings);
+            Assert.Null(token.SAMLAssertion);
+            Assert.StartsWith("LoadMandatorCertificate hadn't been executed correctly!", token.LastError.ErrorMessage);
+            Assert.True(token.LoadMandatorCertificate(Certificate.Value, "secret"));
+            Assert.NotNull(token.SAMLAssertion);
+        }
+
+        [Fact]
+        public void EveryThreadSendsTheTokenOfItsOwnSignIn()
+        {
+            Veldabex.BizObjects.Mandator.GdvServiceSettings settings = Mandator.ServiceSettings;
+            GdVUser user = new GdVUser(BOUser.GDV.GetGdvUsers(Mandator, Qualification, null, 0, false).Rows.Cast<DataRow>().Single(r => r.Field<int>("intUserCn") == 2));
+            user.loadExtendedData(Mandator);
+            ErstanlageEingabeparameter person = new ErstanlageEingabeparameter();
+            string message;
+            Assert.True(person.FillData(user, out message));
+
+            Assert.True(Service.PrepareRequest(settings, out message));
+            Database.Rows("Mandator").Single()["PartnerId"] = "4712";
+            Thread other = new Thread(() => Service.PrepareRequest(Mandator.ServiceSettings, out message));
+            other.Start();
+            other.Join();
+            Service.Execute(settings.Endpoints.CreateUser, ServiceSettings.Templates.User.Created, person);
+
+            Assert.Equal("4711", _register.Data.Tables["Person"].AsEnumerable().Single(p => p.Field<string>("InternesPersonenkennzeichen") == "2")["OrganisationsId"]);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using Veldabex.BizObjects;
@@ -606,9 +607,10 @@ namespace PrilaVia.Objects
                 var parts = AgentId.Split('-');
                 if (parts.Length == 3)
                 {
-                    res = parts[0].ToString().Length == 8 && int.Parse(parts[0]) >= 0 &&
-                          parts[1].ToString().Length == 6 && int.Parse(parts[1]) >= 0 &&
-                          parts[2].ToString().Length == 2 && int.Parse(parts[2]) >= 0;
+                    // NumberStyles.None allows digits only, no sign or white space.
+                    res = parts[0].ToString().Length == 8 && int.Parse(parts[0], NumberStyles.None) >= 0 &&
+                          parts[1].ToString().Length == 6 && int.Parse(parts[1], NumberStyles.None) >= 0 &&
+                          parts[2].ToString().Length == 2 && int.Parse(parts[2], NumberStyles.None) >= 0;
                 }
             }
             catch(Exception)

@@ -29,7 +29,7 @@ namespace GdvRegister
         private static readonly XNamespace IstsError = "http://www.tgic.de/intern/itc/ISTSError/1.0";
         private static readonly string[] BookingFields = { "gutberatenId", "WBDBuchungsId", "InterneBuchungsId", "NameBildungsmassnahme",
             "Bildungszeit", "SeminarDatumVon", "SeminarDatumBis", "Lernform", "LernInhalt", "AnlegerNutzerId", "BuchendeOrganisationsId",
-            "OrganisationsName", "BuchungsDatum", "Korrekturbuchung", "Storniert", "StornoNutzerId", "StornoOrganisationsId", "StornoDatum" };
+            "OrganisationsName", "BuchungsDatum", "Korrekturbuchung", "Storniert", "StornoNutzerId", "StornoOrganisationsId", "StornoDatum", "StornoOrganisationsName" };
 
         private readonly HttpListener _listener = new HttpListener();
         private readonly DataSet _data = new DataSet("Register");

@@ -25,11 +25,11 @@ namespace Veldabex.BizObjects
         }
 
         /// <summary>
-        /// Stores the register's booking id and the start of the user's account on the score: -2
-        /// for an empty id, -1 for an unknown user, -3 for a score the user doesn't have, 0 when
-        /// stored.
+        /// Stores the register's booking id and the start of the user's account, when given, on
+        /// the score: -2 for an empty id, -1 for an unknown user, -3 for a score the user doesn't
+        /// have, 0 when stored.
         /// </summary>
-        public static int AssignExternalScoreId(Guid exchangerId, Guid scoreId, string externalId, int userId, DateTime qualificationStart, int executingUserId)
+        public static int AssignExternalScoreId(Guid exchangerId, Guid scoreId, string externalId, int userId, DateTime? qualificationStart, int executingUserId)
         {
             if (string.IsNullOrEmpty(externalId))
                 return -2;
@@ -39,7 +39,8 @@ namespace Veldabex.BizObjects
             if (score == null || score.Field<int>("UserId") != userId)
                 return -3;
             score["AcknowledgementInfo"] = externalId;
-            score["QualificationStart"] = qualificationStart;
+            if (qualificationStart.HasValue)
+                score["QualificationStart"] = qualificationStart.Value;
             return 0;
         }
 

@@ -22,13 +22,15 @@ namespace PrilaVia.Logic.Base
                 {
                     try
                     {
-                        // PersistKeySet with MachineKeySet keeps the private key in the machine
-                        // key store after the object is released.
-                        X509Certificate2 cer = new X509Certificate2(mandator.ServiceSettings.CertificateFile, mandator.ServiceSettings.CertificatePwd, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
-                        // The expiry string is in local-culture format and is parsed back with the
-                        // same culture.
-                        if (cer != null && DateTime.Parse(cer.GetExpirationDateString()) >= DateTime.Now)
-                            return true;
+                        // The private key isn't persisted, and it leaves the machine key store
+                        // when the certificate is disposed.
+                        using (X509Certificate2 cer = new X509Certificate2(mandator.ServiceSettings.CertificateFile, mandator.ServiceSettings.CertificatePwd, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable))
+                        {
+                            // The expiry string is in local-culture format and is parsed back with
+                            // the same culture.
+                            if (cer != null && DateTime.Parse(cer.GetExpirationDateString()) >= DateTime.Now)
+                                return true;
+                        }
                     }
                     catch (Exception e)
                     {

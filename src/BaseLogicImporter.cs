@@ -18,7 +18,7 @@ namespace PrilaVia {
         /// <summary>
         /// The file's header, by which the fields of each line are matched to the columns.
         /// </summary>
-        protected string[] _headerLine;
+        private string[] _headerLine;
         protected string _exchangerLogic = string.Empty;
 
         protected ExchangerBase _baseObject;
@@ -140,7 +140,7 @@ namespace PrilaVia {
                                 // takes the field at its position. Extra trailing fields are
                                 // dropped so the row fits the column count.
                                 if (_headerLine != null)
-                                    fieldsTemp = _dtData.Columns.Cast<DataColumn>().Select(c => (object)fields[Array.IndexOf(_headerLine, c.ColumnName) >= 0 ? Array.IndexOf(_headerLine, c.ColumnName) : c.Ordinal]).ToList();
+                                    fieldsTemp = _dtData.Columns.Cast<DataColumn>().Select(c => (object)fields[FieldIndex(c)]).ToList();
                                 while (fieldsTemp.Count > _dtData.Columns.Count)
                                     fieldsTemp.RemoveAt(fieldsTemp.Count - 1);
                                 _dtData.Rows.Add(fieldsTemp.ToArray());
@@ -166,6 +166,15 @@ namespace PrilaVia {
             // True only when every counted line was really added; a failed Rows.Add was already
             // counted and so makes this false.
             return _dtData.Rows.Count == cntImportedFiles;
+        }
+
+        /// <summary>
+        /// Position of the column's field in a line: where the header names the column, else the
+        /// column's own position.
+        /// </summary>
+        protected int FieldIndex(DataColumn column) {
+            int index = Array.IndexOf(_headerLine, column.ColumnName);
+            return index >= 0 ? index : column.Ordinal;
         }
 
         /// <summary>

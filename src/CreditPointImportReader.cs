@@ -96,8 +96,7 @@ namespace PrilaVia
             // The end date is read from the input line's field under the column's header name, or
             // by raw column position when the header doesn't name it. The line must therefore be
             // long enough for that field, or the indexer throws.
-            int endDateField = Array.IndexOf(_headerLine, _dtData.Columns[_colMapping["ITEMENDDATE"]].ColumnName);
-            DateTime? endDate = WELRODOR.Utils.CommonHelper.GetDateFromString(inputLine[endDateField >= 0 ? endDateField : _colMapping["ITEMENDDATE"]]);
+            DateTime? endDate = WELRODOR.Utils.CommonHelper.GetDateFromString(inputLine[FieldIndex(_dtData.Columns[_colMapping["ITEMENDDATE"]])]);
             // A record is dropped when its end date is missing or unparseable, or lies at or
             // before now minus the configured years. Example: with 3 years and a run on 2024-06-01
             // 10:00, an end date of 2021-06-01 00:00 is dropped and 2021-06-02 is kept.

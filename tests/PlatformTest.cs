@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using PrilaVia.Objects;
 using Veldabex.BizObjects;
 using Veldabex.Core;
 using Veldabex.Export;
@@ -56,6 +57,14 @@ namespace PrilaVia.Tests
         {
             using (StreamReader reader = new StreamReader(new MemoryStream(Encoding.GetEncoding(1252).GetBytes(csv)), Encoding.GetEncoding(1252)))
                 return Create(codeKey).UploadFeedbackFile(reader, out message, Admin);
+        }
+
+        protected static GdVUser Adviser(int userId, DateTime? changedSince = null)
+        {
+            GdVUser user = new GdVUser(BOUser.GDV.GetGdvUsers(Mandator, Qualification, changedSince, 0, false).Rows.Cast<DataRow>()
+                .Single(r => r.Field<int>("intUserCn") == userId));
+            user.loadExtendedData(Mandator);
+            return user;
         }
 
         protected static DataRow User(int userId)

@@ -10,14 +10,6 @@ namespace PrilaVia.Tests
 {
     public class RuleTests : PlatformTest
     {
-        private static GdVUser Adviser(int userId, DateTime? changedSince = null)
-        {
-            GdVUser user = new GdVUser(BOUser.GDV.GetGdvUsers(Mandator, Qualification, changedSince, 0, false).Rows.Cast<DataRow>()
-                .Single(r => r.Field<int>("intUserCn") == userId));
-            user.loadExtendedData(Mandator);
-            return user;
-        }
-
         [Fact]
         public void NewUsersNeedPhoneSalutationAndAValidMailWhenNotifiedExistingOnesARegisterId()
         {

@@ -9,7 +9,6 @@ using System.Threading;
 using GdvRegister;
 using PrilaVia.Objects;
 using PrilaVia.Parameter;
-using Veldabex.BizObjects;
 using Veldabex.Core;
 using Xunit;
 
@@ -203,11 +202,9 @@ namespace PrilaVia.Tests
         public void EveryThreadSendsTheTokenOfItsOwnSignIn()
         {
             Veldabex.BizObjects.Mandator.GdvServiceSettings settings = Mandator.ServiceSettings;
-            GdVUser user = new GdVUser(BOUser.GDV.GetGdvUsers(Mandator, Qualification, null, 0, false).Rows.Cast<DataRow>().Single(r => r.Field<int>("intUserCn") == 2));
-            user.loadExtendedData(Mandator);
             ErstanlageEingabeparameter person = new ErstanlageEingabeparameter();
             string message;
-            Assert.True(person.FillData(user, out message));
+            Assert.True(person.FillData(Adviser(2), out message));
 
             Assert.True(Service.PrepareRequest(settings, out message));
             Database.Rows("Mandator").Single()["PartnerId"] = "4712";

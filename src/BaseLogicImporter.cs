@@ -147,7 +147,7 @@ namespace PrilaVia {
 
                             } catch (Exception e) {
                                 _baseObject.writeLog(ExchangerBase.ExchangerLogLevels.WARN, string.Format("Reading LINE {0} failed due of invalid data: ({1})",
-                                cntLoadedFiles, e.Message.ToString()));
+                                cntLoadedFiles, e.Message));
                             }
                         }
                     } else {

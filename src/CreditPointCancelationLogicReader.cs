@@ -160,7 +160,7 @@ namespace PrilaVia
             else
             {
                 this._baseObject.writeLog(ExchangerBase.ExchangerLogLevels.WARN, string.Format("The given registernumber ({0}) wasn't found in the system for updating the ExternalId ({1})",
-                                                                                                registerNr.ToString(),
+                                                                                                registerNr,
                                                                                                 cppId));
                 ok = false;
             }

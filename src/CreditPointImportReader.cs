@@ -560,7 +560,7 @@ namespace PrilaVia
             if (tresponse == false)
             {
                 // On failure userId is forced to 0, whatever SelectByRegisterNumber left in it.
-                userId = (int)0;
+                userId = 0;
             }
 
             return tresponse;

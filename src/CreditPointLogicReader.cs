@@ -159,7 +159,7 @@ namespace PrilaVia
                         break;
                     case 0:
                         this._baseObject.writeLog(ExchangerBase.ExchangerLogLevels.INFO, string.Format("The given ExternalId ({0}) was successfully updated for the user ({1})",
-                                                                                                        externalScorId.ToString(),
+                                                                                                        externalScorId,
                                                                                                         userId.ToString()));
                         ok = true;
                         break;
@@ -171,7 +171,7 @@ namespace PrilaVia
             else
             {
                 this._baseObject.writeLog(ExchangerBase.ExchangerLogLevels.WARN, string.Format("The given registernumber ({0}) wasn't found in the system for updating the ExternalId ({1})",
-                                                                                                registerNr.ToString(),
+                                                                                                registerNr,
                                                                                                 externalScorId));
                 ok = false;
             }

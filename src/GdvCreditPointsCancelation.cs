@@ -32,7 +32,6 @@ namespace PrilaVia
         
         protected override void internalLoadData()
         {
-            string errorMessage = String.Empty;
             BaseLogicExporter baseLogic = null;
             DataTable dtCreditPoints = new DataTable();
             bool blnAdded = false;
@@ -161,7 +160,6 @@ namespace PrilaVia
             DataTable dtGdvImportFeedback = baseLogic.CreateDataStructure();            
             baseLogic.CreateErrorDataStructure(ref this._dataError);
 
-            int count = 0;
             if (this._data != null)
             {
                 this.writeLog(ExchangerBase.ExchangerLogLevels.INFO, String.Format("calling webservice for cancelation / storno scores #{0}", this._data.Rows.Count.ToString()));
@@ -184,7 +182,7 @@ namespace PrilaVia
                             // Finds the formatted row for this booking by its register booking ID.
                             // Quotes are doubled for the Select filter syntax. A booking that the
                             // load step left out of the output has no such row and is not sent.
-                            DataRow errorRow = this._dataError.Select("[WBD-Buchungs-ID] = '" + creditPoint.ExternalId.ToString().Replace("'", "''") + "'").FirstOrDefault();
+                            DataRow errorRow = this._dataError.Select("[WBD-Buchungs-ID] = '" + creditPoint.ExternalId.Replace("'", "''") + "'").FirstOrDefault();
                             if (errorRow == null)
                                 continue;
                             if (!CreditPoint.Storno(this._mandator.ServiceSettings, ref creditPoint, out errorMessage))

@@ -66,8 +66,7 @@ namespace PrilaVia
                 // SqlDateTime.MinValue (1753-01-01) is used instead of DateTime.MinValue, which
                 // SQL Server datetime cannot store; with no earlier run, every user counts as
                 // changed.
-                SqlDateTime minDate = SqlDateTime.MinValue;
-                dateExecution = minDate.Value;
+                dateExecution = SqlDateTime.MinValue.Value;
             }
 
             // default ermitteln

@@ -86,7 +86,7 @@ namespace PrilaVia
             {
                 // Exceptions do not leave this method. They become the returned message, so
                 // callers only check the bool.
-                errorMessage = ex.Message.ToString();
+                errorMessage = ex.Message;
                 success = false;
             }
             return success;
@@ -214,7 +214,7 @@ namespace PrilaVia
                 objXmlDoc = new XmlDocument();
 
                 objXmlWriter.Formatting = Formatting.Indented;
-                objXmlWriter.IndentChar = (char)32;
+                objXmlWriter.IndentChar = ' ';
                 serializer.Serialize(objXmlWriter, classObject, emptyNS);
                 // The stream must be rewound after writing, or Load reads from the end and finds
                 // no root element.
@@ -562,13 +562,13 @@ namespace PrilaVia
                 XElement current = null;
                 if (error.Element(ns + "SessionId") != null)
                 {
-                    _sessionId = error.Element(ns + "SessionId").Value.ToString();
+                    _sessionId = error.Element(ns + "SessionId").Value;
                 }
                 if (error.Element(ns + "Timestamp") != null)
                 {
                     // DateTime.Parse uses the current culture and throws on a timestamp it cannot
                     // read.
-                    _timestamp = DateTime.Parse(error.Element(ns + "Timestamp").Value.ToString());
+                    _timestamp = DateTime.Parse(error.Element(ns + "Timestamp").Value);
                 }
                 if (error.Descendants(ns + "Trace") != null)
                 {
@@ -693,7 +693,7 @@ namespace PrilaVia
                     // time, so the comparison with DateTime.Now is made in local time. Example:
                     // Expires 10:00Z seen at 11:30 local in UTC+2 is 12:00 local, so it is still
                     // valid.
-                    DateTime expiredDate = DateTime.Parse(tokenExpDate.Value.ToString());
+                    DateTime expiredDate = DateTime.Parse(tokenExpDate.Value);
                     if ((expiredDate - currentDate).TotalSeconds > 0)
                     {
                         isExpired = false;

@@ -608,9 +608,9 @@ namespace PrilaVia.Objects
                 if (parts.Length == 3)
                 {
                     // NumberStyles.None allows digits only, no sign or white space.
-                    res = parts[0].ToString().Length == 8 && int.Parse(parts[0], NumberStyles.None) >= 0 &&
-                          parts[1].ToString().Length == 6 && int.Parse(parts[1], NumberStyles.None) >= 0 &&
-                          parts[2].ToString().Length == 2 && int.Parse(parts[2], NumberStyles.None) >= 0;
+                    res = parts[0].Length == 8 && int.Parse(parts[0], NumberStyles.None) >= 0 &&
+                          parts[1].Length == 6 && int.Parse(parts[1], NumberStyles.None) >= 0 &&
+                          parts[2].Length == 2 && int.Parse(parts[2], NumberStyles.None) >= 0;
                 }
             }
             catch(Exception)

@@ -1111,7 +1111,7 @@ namespace PrilaVia
                 _dtColumn.Caption = _dtColumn.ColumnName;
                 // The title allows 250 characters, more than the 200 used for the other string
                 // columns.
-                _dtColumn.MaxLength = 250; //Variabel, Mindestlänge ist 200, Lt. Definition der Dokumentation maximal 250
+                _dtColumn.MaxLength = Limitations.TITLELENGTH; //Variabel, Mindestlänge ist 200, Lt. Definition der Dokumentation maximal 250
                 _dtStructure.Columns.Add(_dtColumn);
 
                 //Bildungszeit in Minuten

@@ -84,8 +84,8 @@ namespace PrilaVia.Objects
             {
                 // Titles are truncated to 250 characters the first time they are read, and the
                 // stored value is shortened permanently.
-                if (_title.Length > 250)
-                    _title = _title.Substring(0, 250);
+                if (_title.Length > Limitations.TITLELENGTH)
+                    _title = _title.Substring(0, Limitations.TITLELENGTH);
                 return _title;
             }
         }

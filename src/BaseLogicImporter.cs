@@ -45,11 +45,11 @@ namespace PrilaVia {
         private string GetFaultString(string soapError) {
             try {
                 var soapErrorTag = "faultstring";
-                int faultStrncIndex = soapError.IndexOf("<" + soapErrorTag + ">", 0);
+                int faultStringIndex = soapError.IndexOf("<" + soapErrorTag + ">", 0);
 
                 // Takes the text between the first opening and closing faultstring tags; any
                 // failure, including a missing tag, yields an empty string.
-                return soapError.Substring(faultStrncIndex + soapErrorTag.Length + 2, soapError.IndexOf("</" + soapErrorTag + ">", 0) - faultStrncIndex - soapErrorTag.Length - 2);
+                return soapError.Substring(faultStringIndex + soapErrorTag.Length + 2, soapError.IndexOf("</" + soapErrorTag + ">", 0) - faultStringIndex - soapErrorTag.Length - 2);
             } catch (Exception) {
                 return string.Empty;
             }

@@ -58,13 +58,13 @@ namespace PrilaVia {
         internal override Boolean AddRowToTable(DataRow row, Mandator mandator, DataTable table) {
             Boolean returnValue = false;
             Boolean addRow = true;
-            GdVUserCreditPoint scorobBookingItem = null;
+            GdVUserCreditPoint scoreBookingItem = null;
 
-            scorobBookingItem = new GdVUserCreditPoint(row);
+            scoreBookingItem = new GdVUserCreditPoint(row);
 
             // A failed load keeps the flag false, so the next row tries again.
             if (!_ContactDataLoaded)
-                _ContactDataLoaded = LoadMandatorContactData(mandator, scorobBookingItem);
+                _ContactDataLoaded = LoadMandatorContactData(mandator, scoreBookingItem);
 
             DataRow exportRow = table.NewRow();
             try {
@@ -74,24 +74,24 @@ namespace PrilaVia {
                     exportRow["INFO"] = mandator.ResourceString("GDV.Export.SimulationInformation");
                 }
                 if (!_isStorno) {
-                    exportRow["Name"] = scorobBookingItem.Lastname;
-                    exportRow["Vorname"] = scorobBookingItem.Firstname;
-                    exportRow["Geburtsdatum (oder internes Personenkennzeichen)"] = scorobBookingItem.UserId;
+                    exportRow["Name"] = scoreBookingItem.Lastname;
+                    exportRow["Vorname"] = scoreBookingItem.Firstname;
+                    exportRow["Geburtsdatum (oder internes Personenkennzeichen)"] = scoreBookingItem.UserId;
                 } else
-                    exportRow["WBD-Buchungs-ID"] = scorobBookingItem.ExternalId;
+                    exportRow["WBD-Buchungs-ID"] = scoreBookingItem.ExternalId;
 
-                exportRow["gut beraten-ID"] = scorobBookingItem.AgentId;
+                exportRow["gut beraten-ID"] = scoreBookingItem.AgentId;
                 if (!_isStorno) {
-                    exportRow["Name der Bildungsmaßnahme"] = scorobBookingItem.Title;
-                    exportRow["Von"] = scorobBookingItem.StartDate.ToString("dd.MM.yyyy");
-                    exportRow["Bis"] = scorobBookingItem.EndDate.ToString("dd.MM.yyyy");
+                    exportRow["Name der Bildungsmaßnahme"] = scoreBookingItem.Title;
+                    exportRow["Von"] = scoreBookingItem.StartDate.ToString("dd.MM.yyyy");
+                    exportRow["Bis"] = scoreBookingItem.EndDate.ToString("dd.MM.yyyy");
 
-                    exportRow["Lernform"] = scorobBookingItem.LearningType(mandator);
-                    exportRow["Lerninhalt"] = scorobBookingItem.LearningContent(mandator);
+                    exportRow["Lernform"] = scoreBookingItem.LearningType(mandator);
+                    exportRow["Lerninhalt"] = scoreBookingItem.LearningContent(mandator);
 
-                    exportRow["Bildungszeit in Minuten"] = scorobBookingItem.EducationTime;
+                    exportRow["Bildungszeit in Minuten"] = scoreBookingItem.EducationTime;
 
-                    exportRow["interne Buchungs-ID"] = scorobBookingItem.ExportId.ToString();
+                    exportRow["interne Buchungs-ID"] = scoreBookingItem.ExportId.ToString();
                 }
                 exportRow["Ansprechpartner Titel"] = _ContactTitle;
                 exportRow["Ansprechpartner Vorname"] = _ContactFirstname;
@@ -100,17 +100,17 @@ namespace PrilaVia {
                 exportRow["Ansprechpartner E-Mail"] = _ContactEmail;
 
                 // Rows without an agent id are built but never added.
-                if (scorobBookingItem.AgentId.Trim().Equals(string.Empty)) {
+                if (scoreBookingItem.AgentId.Trim().Equals(string.Empty)) {
                     _baseObject.writeLog(ExchangerBase.ExchangerLogLevels.INFO,
                      string.Format("The given CreditPoint ({0} - Education Time: {1}) will not be part of the export, due of missing gutberatenId for the User {2}",
-                     scorobBookingItem.Id.ToString(), scorobBookingItem.EducationTime.ToString(), scorobBookingItem.UserId.ToString()));
+                     scoreBookingItem.Id.ToString(), scoreBookingItem.EducationTime.ToString(), scoreBookingItem.UserId.ToString()));
                     addRow = false;
                 }
                 // Rows with negative education time also need an external id, or they are skipped.
-                if (scorobBookingItem.ExternalId.Trim().Equals(string.Empty) && scorobBookingItem.EducationTime < 0) {
+                if (scoreBookingItem.ExternalId.Trim().Equals(string.Empty) && scoreBookingItem.EducationTime < 0) {
                     _baseObject.writeLog(ExchangerBase.ExchangerLogLevels.INFO,
                             string.Format("The given CreditPoint ({0} - Education Time: {1}) will not be part of the export, due of missing External Reference Id for the User {2}",
-                            scorobBookingItem.Id.ToString(), scorobBookingItem.EducationTime.ToString(), scorobBookingItem.UserId.ToString()));
+                            scoreBookingItem.Id.ToString(), scoreBookingItem.EducationTime.ToString(), scoreBookingItem.UserId.ToString()));
                     addRow = false;
                 }
 

@@ -67,8 +67,9 @@ namespace PrilaVia
                                 if (!CreditPoint.Retrieve(this._mandator.ServiceSettings, userVVID, out dtScoreRetrieve, out errorMessage))
                                 {
                                     this.writeLog(ExchangerBase.ExchangerLogLevels.WARN, String.Format("Error while trying to retrieve scores from GDV with error {0}", errorMessage));
-                                    // A failed call clears _data, but line 741 sets it to dtReturn
-                                    // again after the loop, so the other users' results survive.
+                                    // A failed call clears _data, but the assignment after the
+                                    // loop sets it to dtReturn again, so the other users' results
+                                    // survive.
                                     this._data = null;
                                     continue;
                                 }

@@ -17,7 +17,7 @@ using Veldabex.Export.Helper;
 namespace PrilaVia
 {
     /// <summary>
-    /// Exporter for new users based on BRIVOVIK qualification content and VIVERSA execution logic
+    /// Exporter for new users based on GDV qualification content and VIVERSA execution logic
     /// </summary>
     internal sealed class GdvUsersNew : ExchangerBase
     {
